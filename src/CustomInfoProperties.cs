@@ -1,0 +1,52 @@
+using System;
+using System.Runtime.InteropServices;
+
+namespace Drarovex.Filters.Wrappers.DotNet
+{
+    public sealed partial class CustomInfoProperties : ICloneable, IDisposable
+    {
+        /// <summary>
+        /// Native block owned by this wrapper. It is null only when the allocation returned null.
+        /// </summary>
+        private unsafe FilterFramework.CustomInfoProperties* p_Impl;
+
+        public unsafe CustomInfoProperties()
+        {
+            // If ConstructCustomInfo throws, constructed stays false and the finally block frees
+            // the raw 60-byte allocation, so it does not leak.
+            FilterFramework.CustomInfoProperties* memory = (FilterFramework.CustomInfoProperties*)Module1.AllocateMemory(60u);
+            bool constructed = false;
+            try
+            {
+                p_Impl = memory != null ? Module1.ConstructCustomInfo(memory) : null;
+                constructed = true;
+            }
+            finally
+            {
+                if (!constructed)
+                {
+                    Module1.delete(memory);
+                }
+            }
+        }
+
+        internal unsafe FilterFramework.CustomInfoProperties* Impl
+        {
+            get { return p_Impl; }
+        }
+
+        protected void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+        {
+            if (disposing)
+            {
+                Release();
+            }
+        }
+
+        public void Dispose()
+        {
+            Dispose(true);
+            GC.SuppressFinalize(this);
+        }
+    }
+}

@@ -1,0 +1,56 @@
+using System;
+using System.Runtime.InteropServices;
+
+namespace Drarovex.Filters.Wrappers.DotNet
+{
+    partial class DotNetProgressReporter : IProgressReporter, IDisposable
+    {
+        private unsafe FilterFramework.IProgressReporter* p_ProgressReporter;
+
+        /// <summary>
+        /// The pointer is stored as given, not allocated here.
+        /// </summary>
+        public unsafe DotNetProgressReporter(FilterFramework.IProgressReporter* pProgressReporter)
+        {
+            p_ProgressReporter = pProgressReporter;
+        }
+
+        private void Release()
+		{
+		}
+
+		[return: MarshalAs(UnmanagedType.U1)]
+		private unsafe bool IsCppPointerValid()
+		{
+			// A null pointer is reported invalid without any probe.
+			if( p_ProgressReporter != default(FilterFramework.IProgressReporter*) )
+			{
+				// A failed 4-byte write probe clears the pointer, so every later call returns
+				// false at once.
+				if( Module1.IsBadWritePtr( p_ProgressReporter, 4u ) == 0 )
+				{
+					return true;
+				}
+				else
+				{	
+					p_ProgressReporter = default(FilterFramework.IProgressReporter*);
+				}
+			}
+			return false;
+		}
+
+        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+		{
+			if( disposing )
+			{
+				Release();
+			}
+		}
+
+		public void Dispose()
+		{
+			Dispose(true);
+			GC.SuppressFinalize( this );
+		}
+    }
+}

@@ -27,6 +27,52 @@ namespace Drarovex.Filters.Wrappers.DotNet
             }
         }
 
+        // Each event goes to the native events with the managed object's own native block.
+
+        public unsafe void StartOfInput(InputProperties Input)
+        {
+            p_Events->Events->StartOfInput(Input.Impl);
+        }
+
+        public unsafe void EndOfInput()
+        {
+            p_Events->Events->EndOfInput();
+        }
+
+        public unsafe void Text(TextProperties Text)
+        {
+            p_Events->Events->Text(Text.Impl);
+        }
+
+        public unsafe void Tag(TagProperties Tag)
+        {
+            p_Events->Events->Tag(Tag.Impl);
+        }
+
+        public unsafe void StartSegment(SegmentProperties Seg)
+        {
+            p_Events->Events->StartSegment(Seg.Impl);
+        }
+
+        public unsafe void EndSegment()
+        {
+            p_Events->Events->EndSegment();
+        }
+
+        public unsafe void CustomInfo(CustomInfoProperties Info)
+        {
+            p_Events->Events->CustomInfo(Info.Impl);
+        }
+
+        /// <summary>
+        /// Frees the holder; the native events belong to the framework.
+        /// </summary>
+        private unsafe void Release()
+        {
+            Module1.delete(p_Events);
+            p_Events = null;
+        }
+
         /// <summary>
         /// Only explicit disposal calls Release, and Dispose(false) does nothing.
         /// </summary>

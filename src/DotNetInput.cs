@@ -15,6 +15,21 @@ namespace Drarovex.Filters.Wrappers.DotNet
             p_Input = pInput;
         }
 
+        /// <summary>
+        /// Without a valid native input there is nothing more to read.
+        /// </summary>
+        public unsafe bool IsEndOfInput
+        {
+            [return: MarshalAs(UnmanagedType.U1)]
+            get { return IsCppPointerValid() ? p_Input->IsEndOfInput() : true; }
+        }
+
+        [return: MarshalAs(UnmanagedType.U1)]
+        public unsafe bool NextEvent()
+        {
+            return IsCppPointerValid() ? p_Input->NextEvent() : false;
+        }
+
         private void Release()
 		{
 		}

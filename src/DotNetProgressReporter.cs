@@ -15,6 +15,17 @@ namespace Drarovex.Filters.Wrappers.DotNet
             p_ProgressReporter = pProgressReporter;
         }
 
+        public unsafe byte Percent
+        {
+            set
+            {
+                if (IsCppPointerValid())
+                {
+                    p_ProgressReporter->SetPercent(value);
+                }
+            }
+        }
+
         private void Release()
 		{
 		}

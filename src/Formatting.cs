@@ -114,6 +114,19 @@ namespace Drarovex.Filters.Wrappers.DotNet
         }
 
         /// <summary>
+        /// Frees the block and its font name only when this wrapper owns them.
+        /// </summary>
+        private unsafe void Release()
+        {
+            if (_Owned)
+            {
+                Module1.delete(p_Impl->FontName.Chars);
+                Module1.delete(p_Impl);
+                p_Impl = null;
+            }
+        }
+
+        /// <summary>
         /// Only explicit disposal calls Release, and Dispose(false) does nothing.
         /// </summary>
         protected void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)

@@ -7,23 +7,44 @@ using Native = FilterFramework;
 
 internal unsafe partial class Module1
 {
-    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("filterframework", EntryPoint = "AssignStringCopy", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
     [SuppressUnmanagedCodeSecurity]
     public static extern std.WideString* AssignStringCopy(std.WideString* target, std.WideString* source);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [DllImport("filterframework", EntryPoint = "CopyColour")]
+    [MethodImpl(MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     public static extern Native.Colour* CopyColour(Native.Colour* target, Native.Colour* source);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [DllImport("filterframework", EntryPoint = "AssignColour")]
+    [MethodImpl(MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     public static extern Native.Colour* AssignColour(Native.Colour* target, Native.Colour* source);
 
     [DllImport("kernel32.dll", EntryPoint = "IsBadWritePtr", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public static extern int IsBadWritePtr(void* pointer, uint size);
+
+    /// <summary>
+    /// A raw, uninitialised block on the C heap, as the framework's operator new gives it.
+    /// </summary>
+    internal static void* AllocateMemory(uint size)
+    {
+        return NativeMemory.Alloc(size);
+    }
+
+    internal static void delete(void* memory)
+    {
+        NativeMemory.Free(memory);
+    }
+
+    /// <summary>
+    /// The managed string of a native one's characters, empty when it has none.
+    /// </summary>
+    private static string ManagedString(std.WideString* text)
+    {
+        return new string(GetWideChars(text));
+    }
 
     /// <summary>
     /// Reads the managed handle stored in a native slot.
@@ -82,6 +103,14 @@ internal unsafe partial class Module1
     internal static Native.IEvents* GetPreviewWriterEvents(Managed.DotNetAsPreviewWriter* writer)
     {
         return (Native.IEvents*)((byte*)writer + 116);
+    }
+
+    private static void InitializePreviewWriter(Managed.DotNetAsPreviewWriter* writer)
+    {
+        // The events the writer returns receive what the framework sends to the embedded events.
+        Managed.IEvents events = GetPreviewWriter(&writer->Writer).Initialise(ManagedString(&writer->FilePath), ManagedString(&writer->Settings), writer->Lcid, writer->Codepage, ManagedString(&writer->ScanInfo), new Managed.DotNetInput((Native.IInteractiveInput*)GetPreviewWriterInput(writer)), writer->IsDual);
+        SetEventsTarget((Managed.DotNetAsEvents*)GetPreviewWriterEvents(writer), events);
+        writer->Initialised = true;
     }
 
     internal static bool WritePreview(Managed.DotNetAsPreviewWriter* writer)
@@ -354,6 +383,12 @@ internal unsafe partial class Module1
 
     // Events
 
+    internal static Native.SafeEventsPtr* AssignSafeEvents(Native.SafeEventsPtr* holder, Native.IEvents* events)
+    {
+        holder->Events = events;
+        return holder;
+    }
+
     internal static void SetEventsTarget(Managed.DotNetAsEvents* events, Managed.IEvents output)
     {
         // The events sink handle sits 4 bytes into the native events object, the same offset used
@@ -382,6 +417,12 @@ internal unsafe partial class Module1
     }
 
     // File scanner
+
+    private static void InitializeFileScanner(Managed.DotNetAsFileScanner* scanner)
+    {
+        GetScanner(&scanner->Scanner).Initialise(ManagedString(&scanner->FilePath), ManagedString(&scanner->Settings), scanner->Codepage, scanner->Lcid);
+        scanner->Initialised = true;
+    }
 
     internal static void ScanFile(Managed.DotNetAsFileScanner* scanner)
     {
@@ -487,12 +528,19 @@ internal unsafe partial class Module1
 
     internal static void SetMonolingualEvents(Managed.DotNetAsMonolingualParser* parser, Native.IEvents* output)
     {
-        *(Native.IEvents**)((byte*)parser + 112) = output;
+        // A pointer takes eight bytes here, so it is kept below the flags at 116 and 117.
+        *(Native.IEvents**)((byte*)parser + 104) = output;
     }
 
     internal static Native.IEvents* GetMonolingualEvents(Managed.DotNetAsMonolingualParser* parser)
     {
-        return *(Native.IEvents**)((byte*)parser + 112);
+        return *(Native.IEvents**)((byte*)parser + 104);
+    }
+
+    private static void InitializeMonolingualParser(Managed.DotNetAsMonolingualParser* parser)
+    {
+        GetParser(&parser->Parser).Initialise(ManagedString(&parser->FilePath), ManagedString(&parser->Settings), parser->Lcid, parser->Codepage, ManagedString(&parser->ScanInfo), new Managed.DotNetProgressReporter(parser->ProgressReporter), new Managed.DotNetEvents(GetMonolingualEvents(parser)));
+        parser->Initialised = true;
     }
 
     internal static bool ParseNext(Managed.DotNetAsMonolingualParser* parser)
@@ -567,6 +615,14 @@ internal unsafe partial class Module1
     internal static Native.IEvents* GetMonolingualWriterEvents(Managed.DotNetAsMonolingualWriter* writer)
     {
         return (Native.IEvents*)((byte*)writer + 112);
+    }
+
+    private static void InitializeMonolingualWriter(Managed.DotNetAsMonolingualWriter* writer)
+    {
+        // The events the writer returns receive what the framework sends to the embedded events.
+        Managed.IEvents events = GetWriter(&writer->Writer).Initialise(ManagedString(&writer->FilePath), ManagedString(&writer->Settings), writer->Lcid, writer->Codepage, ManagedString(&writer->ScanInfo), new Managed.DotNetInput((Native.IInteractiveInput*)GetMonolingualWriterInput(writer)));
+        SetEventsTarget((Managed.DotNetAsEvents*)GetMonolingualWriterEvents(writer), events);
+        writer->Initialised = true;
     }
 
     internal static bool WriteMonolingual(Managed.DotNetAsMonolingualWriter* writer)
@@ -693,6 +749,76 @@ internal unsafe partial class Module1
     internal static void SetTextPosition(Native.Formatting* formatting, Native.Formatting.TextPosition position)
     {
         *(int*)((byte*)formatting + 52) = (int)position;
+    }
+
+    /// <summary>
+    /// Sets up a new formatting block as the framework does: every attribute UseDefault, size 0,
+    /// no font name and no colour.
+    /// </summary>
+    internal static Native.Formatting* InitFormatting(Native.Formatting* formatting)
+    {
+        Native.Colour none = default;
+        SetBold(formatting, Native.Formatting.Value.UseDefault);
+        SetItalic(formatting, Native.Formatting.Value.UseDefault);
+        SetUnderline(formatting, Native.Formatting.Value.UseDefault);
+        SetFontSize(formatting, 0);
+        *GetFontName(formatting) = default;
+        SetFontColour(formatting, &none);
+        SetTextPosition(formatting, Native.Formatting.TextPosition.UseDefault);
+        return formatting;
+    }
+
+    /// <summary>
+    /// Copies every attribute; the target gets its own copy of the font name.
+    /// </summary>
+    internal static Native.Formatting* AssignFormatting(Native.Formatting* target, Native.Formatting* source)
+    {
+        Native.Colour colour;
+        SetBold(target, GetBold(source));
+        SetItalic(target, GetItalic(source));
+        SetUnderline(target, GetUnderline(source));
+        SetFontSize(target, GetFontSize(source));
+        SetFontName(target, GetFontName(source));
+        SetFontColour(target, GetFontColour(source, &colour));
+        SetTextPosition(target, GetTextPosition(source));
+        return target;
+    }
+
+    internal static char* GetWideChars(std.WideString* text)
+    {
+        return text->Chars;
+    }
+
+    // Properties: each constructor's setup call clears its block to empty properties.
+
+    internal static Native.InputProperties* DestroyInputProperties(Native.InputProperties* properties)
+    {
+        *properties = default;
+        return properties;
+    }
+
+    internal static Native.SegmentProperties* DestroySegmentProperties(Native.SegmentProperties* properties)
+    {
+        *properties = default;
+        return properties;
+    }
+
+    internal static Native.TagProperties* DestroyTagProperties(Native.TagProperties* properties)
+    {
+        *properties = default;
+        return properties;
+    }
+
+    internal static Native.TextProperties* DestroyTextProperties(Native.TextProperties* properties)
+    {
+        *properties = default;
+        return properties;
+    }
+
+    internal static Native.CustomInfoProperties* ConstructCustomInfo(Native.CustomInfoProperties* properties)
+    {
+        *properties = default;
+        return properties;
     }
 
     // Pointer checks

@@ -35,6 +35,22 @@ namespace Drarovex.Filters.Wrappers.DotNet
             get { return p_Impl; }
         }
 
+        /// <summary>
+        /// The copy gets its own native block with the same bytes.
+        /// </summary>
+        public unsafe object Clone()
+        {
+            SegmentProperties copy = new SegmentProperties();
+            *copy.p_Impl = *p_Impl;
+            return copy;
+        }
+
+        private unsafe void Release()
+        {
+            Module1.delete(p_Impl);
+            p_Impl = null;
+        }
+
         protected void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
         {
             if (disposing)

@@ -21,15 +21,16 @@ namespace Drarovex.Filters.Wrappers.DotNet
         }
 
         /// <summary>
-        /// Only the locale, settings and scan info are stored here. A subclass must set p_Input and
-        /// p_Output itself, and the return value is this instance, which acts as the event sink for
-        /// the previous stage.
+        /// The locale, settings, scan info, input and output are stored here, and the return value is
+        /// this instance, which acts as the event sink for the previous stage.
         /// </summary>
         public virtual IEvents Initialise(int Lcid, string Settings, string ScanInfo, IInput Input, IEvents Output)
         {
             this._Lcid = Lcid;
             this._Settings = Settings;
             this._ScanInfo = ScanInfo;
+            this.p_Input = Input;
+            this.p_Output = Output;
             return this;
         }
 

@@ -153,8 +153,8 @@ public unsafe class BlocksTests
         DotNetAsEvents* events = (DotNetAsEvents*)Module1.GetInteractiveEvents(parser);
         Module1.AllocEventsHandle(&events->Target, null);
         Recorder output = new Recorder();
-        Stage component = new Stage(null, output);
-        Module1.SetEventsTarget(events, component.Initialise(1033, "", "", null, null));
+        ComponentImpl component = new ComponentImpl();
+        Module1.SetEventsTarget(events, component.Initialise(1033, "", "", null, output));
         Module1.NotifyEndSegment(events);
 
         Assert.Equal(new (string, object)[] { ("EndSegment", null) }, output.Received);

@@ -16,8 +16,8 @@ public unsafe class DataObjectsTests
     public void ComponentKeepsItsSetupParsesItsInputAndPassesEventsOn()
     {
         Recorder output = new Recorder();
-        Stage stage = new Stage(new Input(), output);
-        Assert.Same(stage, stage.Initialise(1031, "settings", "scan", null, null));
+        Stage stage = new Stage();
+        Assert.Same(stage, stage.Initialise(1031, "settings", "scan", new Input(), output));
         Assert.Equal("1031 settings scan", stage.Kept);
         Assert.True(stage.Parse());
         Assert.False(stage.Parse());
@@ -44,7 +44,7 @@ public unsafe class DataObjectsTests
     [Fact]
     public void ComponentWithNoOutputDropsEvents()
     {
-        Stage stage = new Stage(new Input(), null);
+        ComponentImpl stage = new ComponentImpl();
         stage.StartOfInput(new InputProperties());
         stage.StartSegment(new SegmentProperties());
         stage.Text(new TextProperties());

@@ -24,16 +24,10 @@ internal sealed class Recorder : IEvents
 }
 
 /// <summary>
-/// A filter author's pass-through stage, which sets its own input and output.
+/// A filter author's pass-through stage, which shows what Initialise kept.
 /// </summary>
 internal sealed class Stage : ComponentImpl
 {
-    public Stage(IInput input, IEvents output)
-    {
-        p_Input = input;
-        p_Output = output;
-    }
-
     public string Kept
     {
         get { return $"{_Lcid} {_Settings} {_ScanInfo}"; }

@@ -18,7 +18,7 @@ namespace Drarovex.Filters.Wrappers.DotNet
             bool constructed = false;
             try
             {
-                p_Impl = memory != null ? Module1.DestroyInputProperties(memory) : null;
+                p_Impl = memory != null ? Module1.ConstructInputProperties(memory) : null;
                 constructed = true;
             }
             finally

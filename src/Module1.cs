@@ -791,25 +791,25 @@ internal unsafe partial class Module1
 
     // Properties: each constructor's setup call clears its block to empty properties.
 
-    internal static Native.InputProperties* DestroyInputProperties(Native.InputProperties* properties)
+    internal static Native.InputProperties* ConstructInputProperties(Native.InputProperties* properties)
     {
         *properties = default;
         return properties;
     }
 
-    internal static Native.SegmentProperties* DestroySegmentProperties(Native.SegmentProperties* properties)
+    internal static Native.SegmentProperties* ConstructSegmentProperties(Native.SegmentProperties* properties)
     {
         *properties = default;
         return properties;
     }
 
-    internal static Native.TagProperties* DestroyTagProperties(Native.TagProperties* properties)
+    internal static Native.TagProperties* ConstructTagProperties(Native.TagProperties* properties)
     {
         *properties = default;
         return properties;
     }
 
-    internal static Native.TextProperties* DestroyTextProperties(Native.TextProperties* properties)
+    internal static Native.TextProperties* ConstructTextProperties(Native.TextProperties* properties)
     {
         *properties = default;
         return properties;

@@ -150,7 +150,7 @@ namespace Drarovex.Filters.Wrappers.DotNet
     public interface IParser
     {
         // Methods
-        void Initialise(string FilePath, string Settings, int Lcid, short Codepage, string ScanInfo, IProgressReporter ProgressReporter, IEvents Ouptut);
+        void Initialise(string FilePath, string Settings, int Lcid, short Codepage, string ScanInfo, IProgressReporter ProgressReporter, IEvents Output);
         [return: MarshalAs(UnmanagedType.U1)]
         bool Parse();
     }

@@ -60,11 +60,11 @@ internal sealed class Filter : IScanner, IParser, IWriter, IPreviewWriter
         Initialised.Add($"{FilePath} {Settings} {SuggestedCodepage} {Lcid}");
     }
 
-    public void Initialise(string FilePath, string Settings, int Lcid, short Codepage, string ScanInfo, IProgressReporter ProgressReporter, IEvents Ouptut)
+    public void Initialise(string FilePath, string Settings, int Lcid, short Codepage, string ScanInfo, IProgressReporter ProgressReporter, IEvents Output)
     {
         Initialised.Add($"{FilePath} {Settings} {Lcid} {Codepage} {ScanInfo}");
         Progress = ProgressReporter;
-        Output = Ouptut;
+        this.Output = Output;
     }
 
     public IEvents Initialise(string FilePath, string Settings, int Lcid, short Codepage, string ScanInfo, IInput Input)

@@ -132,11 +132,11 @@ internal static unsafe class Program
         private IProgressReporter _Progress;
         private IEvents _Output;
 
-        public void Initialise(string FilePath, string Settings, int Lcid, short Codepage, string ScanInfo, IProgressReporter ProgressReporter, IEvents Ouptut)
+        public void Initialise(string FilePath, string Settings, int Lcid, short Codepage, string ScanInfo, IProgressReporter ProgressReporter, IEvents Output)
         {
             _Lines = File.ReadAllLines(FilePath);
             _Progress = ProgressReporter;
-            _Output = Ouptut;
+            _Output = Output;
         }
 
         public bool Parse()

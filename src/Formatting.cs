@@ -106,11 +106,11 @@ namespace Drarovex.Filters.Wrappers.DotNet
         /// </summary>
         unsafe public object Clone()
         {
-            Formatting test = new Formatting();
+            Formatting copy = new Formatting();
 
-            Module1.AssignFormatting( test.p_Impl, p_Impl );
+            Module1.AssignFormatting( copy.p_Impl, p_Impl );
 
-            return test;
+            return copy;
         }
 
         /// <summary>

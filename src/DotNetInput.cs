@@ -38,7 +38,7 @@ namespace Drarovex.Filters.Wrappers.DotNet
 		private unsafe bool IsCppPointerValid()
 		{
 			// A null pointer is reported invalid without any probe.
-			if( p_Input != default(FilterFramework.IInteractiveInput*) )
+			if( p_Input != null )
 			{
 				// A failed 4-byte write probe clears the pointer, so every later call returns
 				// false at once.
@@ -48,7 +48,7 @@ namespace Drarovex.Filters.Wrappers.DotNet
 				}
 				else
 				{	
-					p_Input = default(FilterFramework.IInteractiveInput*);
+					p_Input = null;
 				}
 			}
 			return false;

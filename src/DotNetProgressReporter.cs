@@ -34,7 +34,7 @@ namespace Drarovex.Filters.Wrappers.DotNet
 		private unsafe bool IsCppPointerValid()
 		{
 			// A null pointer is reported invalid without any probe.
-			if( p_ProgressReporter != default(FilterFramework.IProgressReporter*) )
+			if( p_ProgressReporter != null )
 			{
 				// A failed 4-byte write probe clears the pointer, so every later call returns
 				// false at once.
@@ -44,7 +44,7 @@ namespace Drarovex.Filters.Wrappers.DotNet
 				}
 				else
 				{	
-					p_ProgressReporter = default(FilterFramework.IProgressReporter*);
+					p_ProgressReporter = null;
 				}
 			}
 			return false;

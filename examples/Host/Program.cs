@@ -170,8 +170,7 @@ internal static unsafe class Program
         public IEvents Initialise(string FilePath, string Settings, int Lcid, short Codepage, string ScanInfo, IInput Input)
         {
             _FilePath = FilePath;
-            p_Input = Input;
-            return this;
+            return Initialise(Lcid, Settings, ScanInfo, Input, null);
         }
 
         public bool Write()
